@@ -111,11 +111,12 @@ namespace torneTec.Common.DSSecureInit
             sbyte** array;
             uint iNumInitStrings = (uint)initStrings.GetLength(0);
             uint uiSize;
-            // Each pointer slot takes 4 bytes, so 3 strings need 12 bytes. Above 0x3FFFFFFF
-            // entries the shift would overflow, so the largest size is requested instead.
-            if (iNumInitStrings <= 0x3FFFFFFF)
+            // Each pointer slot takes sizeof(sbyte*) bytes, so 3 strings need 24 bytes on a 64-bit
+            // runtime. Above uint.MaxValue / sizeof(sbyte*) entries the product would overflow, so
+            // the largest size is requested instead.
+            if (iNumInitStrings <= uint.MaxValue / (uint)sizeof(sbyte*))
             {
-                uiSize = iNumInitStrings << 2;
+                uiSize = iNumInitStrings * (uint)sizeof(sbyte*);
             }
             else
             {
@@ -224,11 +225,11 @@ namespace torneTec.Common.DSSecureInit
             uint iNumParameters = (uint)Parameters.GetLength(0);
             sbyte** array;
             uint uiSize;
-            // Pointer-array sizing uses the same rule as in DS4656: 4 bytes per parameter, with
-            // the largest size requested on overflow.
-            if (iNumParameters <= 0x3FFFFFFF)
+            // Pointer-array sizing uses the same rule as in DS4656: sizeof(sbyte*) bytes per
+            // parameter, with the largest size requested on overflow.
+            if (iNumParameters <= uint.MaxValue / (uint)sizeof(sbyte*))
             {
-                uiSize = iNumParameters << 2;
+                uiSize = iNumParameters * (uint)sizeof(sbyte*);
             }
             else
             {
