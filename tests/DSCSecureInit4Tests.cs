@@ -13,10 +13,10 @@ namespace torneTec.Common.DSSecureInit.Tests
     /// </summary>
     public class DSCSecureInit4Tests
     {
-        [DllImport("libc", SetLastError = true)]
+        [DllImport("libc")]
         private static extern int dup(int fd);
 
-        [DllImport("libc", SetLastError = true)]
+        [DllImport("libc")]
         private static extern int dup2(int oldfd, int newfd);
 
         [DllImport("libc")]
