@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using torneTec.Common.DSSecureInit;
 
 namespace torneTec.Common.DSSecureInit.Example
 {
