@@ -335,7 +335,7 @@ namespace torneTec.Common.DSSecureInit
             // Copies the sequence into a string array, growing it one element per item. Items must
             // be strings, because the helper casts each one.
             IEnumerator enumerator = Strings.GetEnumerator();
-            string[] array = null;
+            string[] array = new string[0];
             int num = 0;
             if (enumerator.MoveNext())
             {

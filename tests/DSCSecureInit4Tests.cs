@@ -75,9 +75,11 @@ namespace torneTec.Common.DSSecureInit.Tests
                 using (DSCSecureInit4 service = new DSCSecureInit4())
                 {
                     service.DS4656(strings, 7);
+                    service.DS4656(new List<string>(), 3);
                 }
             });
             Assert.Contains("DS4552: 8 init strings, iRegnil 7: \"" + string.Join("\" \"", strings) + "\"; refused", output);
+            Assert.Contains("DS4552: 0 init strings, iRegnil 3:; refused", output);
         }
 
         [Fact]
