@@ -252,8 +252,8 @@ namespace torneTec.Common.DSSecureInit
             }
             // Name and Cap are copied to ANSI buffers the same way, and both are freed after
             // DS9016 returns.
-            IntPtr certGlobalAnsi = Marshal.StringToHGlobalAnsi(Name);
-            sbyte* name = (sbyte*)certGlobalAnsi.ToPointer();
+            IntPtr nameGlobalAnsi = Marshal.StringToHGlobalAnsi(Name);
+            sbyte* name = (sbyte*)nameGlobalAnsi.ToPointer();
             IntPtr capGlobalAnsi = Marshal.StringToHGlobalAnsi(Cap);
             sbyte* cap = (sbyte*)capGlobalAnsi.ToPointer();
             // The array length is passed separately as iNum, not taken from Parameters.
