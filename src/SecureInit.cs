@@ -120,7 +120,7 @@ namespace torneTec.Common.DSSecureInit
             }
             else
             {
-                uiSize = 0xFFFFFFFF;
+                uiSize = uint.MaxValue;
             }
             array = (sbyte**)NativeMethods.New(uiSize);
             int i = 0;
@@ -233,7 +233,7 @@ namespace torneTec.Common.DSSecureInit
             }
             else
             {
-                uiSize = 0xFFFFFFFF;
+                uiSize = uint.MaxValue;
             }
             array = (sbyte**)NativeMethods.New(uiSize);
             int i = 0;
