@@ -109,7 +109,7 @@ namespace torneTec.Common.DSSecureInit
             }
 
             sbyte** array;
-            uint iNumInitStrings = (uint)initStrings.GetLength(0);
+            uint iNumInitStrings = (uint)initStrings.Length;
             uint uiSize;
             // Each pointer slot takes sizeof(sbyte*) bytes, so 3 strings need 24 bytes on a 64-bit
             // runtime. Above uint.MaxValue / sizeof(sbyte*) entries the product would overflow, so
@@ -124,16 +124,16 @@ namespace torneTec.Common.DSSecureInit
             }
             array = (sbyte**)NativeMethods.New(uiSize);
             int i = 0;
-            if (0 < initStrings.GetLength(0))
+            if (0 < initStrings.Length)
             {
                 while (true)
                 {
                     // Each string is copied into its own ANSI buffer on the global heap, and every
                     // buffer is freed after the native call.
-                    IntPtr hGlobalAnsi = Marshal.StringToHGlobalAnsi((string)initStrings.GetValue(i));
+                    IntPtr hGlobalAnsi = Marshal.StringToHGlobalAnsi(initStrings[i]);
                     array[i] = (sbyte*)hGlobalAnsi.ToPointer();
                     ++i;
-                    if (i >= initStrings.GetLength(0))
+                    if (i >= initStrings.Length)
                     {
                         break;
                     }
@@ -141,15 +141,15 @@ namespace torneTec.Common.DSSecureInit
             }
             // The string buffers stay allocated only for the length of this call. They are freed
             // right after it returns.
-            NativeMethods.DS4552(m_pC, array, initStrings.GetLength(0), iRegnil);
+            NativeMethods.DS4552(m_pC, array, initStrings.Length, iRegnil);
             int j = 0;
-            if (0 < initStrings.GetLength(0))
+            if (0 < initStrings.Length)
             {
                 while (true)
                 {
                     Marshal.FreeHGlobal((IntPtr)array[j]);
                     ++j;
-                    if (j >= initStrings.GetLength(0))
+                    if (j >= initStrings.Length)
                     {
                         break;
                     }
@@ -222,7 +222,7 @@ namespace torneTec.Common.DSSecureInit
 
         unsafe public void DS2958(int lMessage, string[] Parameters, int iNum, int lMain, int lSub, string Name, string Cap, bool bDialog)
         {
-            uint iNumParameters = (uint)Parameters.GetLength(0);
+            uint iNumParameters = (uint)Parameters.Length;
             sbyte** array;
             uint uiSize;
             // Pointer-array sizing uses the same rule as in DS4656: sizeof(sbyte*) bytes per
@@ -237,14 +237,14 @@ namespace torneTec.Common.DSSecureInit
             }
             array = (sbyte**)NativeMethods.New(uiSize);
             int i = 0;
-            if (0 < Parameters.GetLength(0))
+            if (0 < Parameters.Length)
             {
                 while (true)
                 {
-                    IntPtr hGlobalAnsi = Marshal.StringToHGlobalAnsi((string)Parameters.GetValue(i));
+                    IntPtr hGlobalAnsi = Marshal.StringToHGlobalAnsi(Parameters[i]);
                     array[i] = (sbyte*)hGlobalAnsi.ToPointer();
                     ++i;
-                    if (i >= Parameters.GetLength(0))
+                    if (i >= Parameters.Length)
                     {
                         break;
                     }
@@ -259,13 +259,13 @@ namespace torneTec.Common.DSSecureInit
             // The array length is passed separately as iNum, not taken from Parameters.
             NativeMethods.DS9016(m_pC, lMessage, array, iNum, lMain, lSub, name, cap, bDialog);
             int i2 = 0;
-            if (0 < Parameters.GetLength(0))
+            if (0 < Parameters.Length)
             {
                 while (true)
                 {
                     Marshal.FreeHGlobal((IntPtr)array[i2]);
                     ++i2;
-                    if (i2 >= Parameters.GetLength(0))
+                    if (i2 >= Parameters.Length)
                     {
                         break;
                     }
@@ -333,7 +333,7 @@ namespace torneTec.Common.DSSecureInit
         public void DS4656(IEnumerable Strings, int iRegnil)
         {
             // Copies the sequence into a string array, growing it one element per item. Items must
-            // be strings, because the helper casts each one.
+            // be strings, because each one is stored in a string array.
             IEnumerator enumerator = Strings.GetEnumerator();
             string[] array = new string[0];
             int num = 0;
