@@ -288,9 +288,8 @@ namespace torneTec.Common.DSSecureInit
                 DSCService99* pC = m_pC;
                 if (pC != null)
                 {
-                    DSCService99* pC2 = pC;
-                    NativeMethods.DS5288(pC2);
-                    NativeMethods.Delete(pC2);
+                    NativeMethods.DS5288(pC);
+                    NativeMethods.Delete(pC);
                     m_pC = null;
                 }
             }
