@@ -335,14 +335,14 @@ namespace torneTec.Common.DSSecureInit
             // be strings, because each one is stored in a string array.
             IEnumerator enumerator = Strings.GetEnumerator();
             string[] array = new string[0];
-            int num = 0;
+            int count = 0;
             if (enumerator.MoveNext())
             {
                 while (true)
                 {
-                    Array.Resize(ref array, num + 1);
-                    array.SetValue(enumerator.Current, num);
-                    ++num;
+                    Array.Resize(ref array, count + 1);
+                    array[count] = (string)enumerator.Current;
+                    ++count;
                     if (!enumerator.MoveNext())
                     {
                         break;
